@@ -267,13 +267,14 @@ namespace PowerGenerator
 							{
 								//Remove common pairs and append the entry's name column, since key/value pairs are the ones that we'll want to process:
 								entryStats = entryStats.Except(restrictionStats).ToDictionary(x => x.Key, x => x.Value, StringComparer.InvariantCultureIgnoreCase);
+
+								//Write the new result back to the original dictionary, leaving out a record equal to its defaults:
+								if (entryStats.Count == 0) translatedStats.Remove(entryKey);
+								else translatedStats[entryKey] = entryStats;
+
 								// Except drops pairs equal in both records, and the name is always
 								// equal, so it has to be put back for the generated code.
 								entryStats[ColumnName] = entryKey;
-
-								//Write the new result back to the original dictionary:
-								if (entryStats.Count == 0) translatedStats.Remove(entryKey);
-								else translatedStats[entryKey] = entryStats;
 							}
 						}
 					}
@@ -550,10 +551,12 @@ namespace PowerGenerator
 
 			var powerPlants = new StringBuilder();
 
+			// Without a Dam entry, that is, when no hydro plant row survived the filtering, the
+			// dam method's body stays empty.
+			parameters[TemplateModifyDam] = string.Empty;
+
 			foreach (var kvp in translatedStats)
 			{
-				// The modifyDam parameter is set only when a Dam entry exists, that is, when a
-				// hydro plant row survived the filtering.
 				if (StringEquals(NetNameDam, kvp.Key))
 				{
 					// dam settings

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using PowerGenerator;
 using Xunit;
 
@@ -21,9 +22,9 @@ namespace PowerGenerator.Tests
 		private static string Generate(params string[] options)
 		{
 			var output = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
-			var args = new[] { Sample, "Custom", output, "Cheap \"Coal\"", "Cheaper plants", "CheapPower" };
+			var args = new[] { Sample, "Custom", output, "Cheap \"Coal\"", "Cheaper plants", "CheapPower" }.Concat(options).ToArray();
 			string error;
-			Assert.Equal(0, Run(out error, options.Length == 0 ? args : new[] { args[0], args[1], args[2], args[3], args[4], args[5], options[0] }));
+			Assert.Equal(0, Run(out error, args));
 			try { return File.ReadAllText(Path.Combine(output, "Rebuilder.cs")); }
 			finally { Directory.Delete(output, true); }
 		}
@@ -45,6 +46,20 @@ namespace PowerGenerator.Tests
 			Assert.Contains("plant.m_resourceType = TransferManager.TransferReason.None;", source);
 			Assert.Contains("plant.m_constructionCost = 0;", source);
 			Assert.Contains("dam.m_constructionCost = 25000;", source);
+		}
+
+		[Fact]
+		public void DifferencesOnlyWritesJustTheChangedStats()
+		{
+			var source = Generate("--differences-only");
+
+			Assert.Contains("plant.m_maintenanceCost = 200;", source);
+			Assert.Contains("plant.m_constructionCost = 1500;", source);
+			Assert.DoesNotContain("plant.m_constructionCost = 19000;", source);
+			Assert.DoesNotContain("m_resourceType", source);
+			Assert.DoesNotContain("Hydro Power Plant", source);
+			Assert.DoesNotContain("Solar Power Plant", source);
+			Assert.DoesNotContain("dam.m_constructionCost", source);
 		}
 
 		[Theory]
