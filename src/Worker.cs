@@ -735,6 +735,10 @@ namespace PowerGenerator
 
 					return null;
 
+				case CellValues.InlineString:
+					// An inline string keeps its text in the cell's <is> element, not in a value.
+					return TrimString(cell.InnerText);
+
 				default:
 					return TrimString(cell.CellValue.Text);
 			}
