@@ -570,12 +570,12 @@ namespace PowerGenerator
 					var statsSetSource = new StringBuilder();
 					// Iterating PlantStatNames instead of the record keeps a fixed assignment
 					// order and emits only known fields with the m_ prefix.
-					foreach (var kvp2 in PlantStatNames)
+					foreach (var statName in PlantStatNames)
 					{
 						string value;
-						if (kvp.Value.TryGetValue(kvp2, out value))
+						if (kvp.Value.TryGetValue(statName, out value))
 						{
-							statsSetSource.AppendFormat("\t\t\t\tplant.m_{0} = {1};\n", kvp2, value);
+							statsSetSource.AppendFormat("\t\t\t\tplant.m_{0} = {1};\n", statName, value);
 						}
 					}
 
