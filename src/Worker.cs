@@ -612,12 +612,10 @@ namespace PowerGenerator
 		private static string FormatString(string formatString, IDictionary<string, string> parameters)
 		{
 			// replace each "${paramName}" with parameters["paramName"]
-			var result = Regex.Replace(
+			return Regex.Replace(
 				formatString,
 				@"\$\{(\w+)\}",
 				m => parameters[m.Groups[1].Value]);
-
-			return result;
 		}
 
 		/// <summary>Extracts column index from a cell address</summary>
